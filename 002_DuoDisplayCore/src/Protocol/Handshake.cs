@@ -9,7 +9,7 @@ public static class Handshake
         // A null plan rejects the geometry.
         return DisplayGeometry.Plan(hello.PixelSize, hello.Scale) is { } plan
             ? new Result.Accepted(plan)
-            : new Result.Rejected(new(RejectionReason.InvalidGeometry, serverVersion));
+            : new Result.Rejected(new(RejectionReason.InvalidSize, serverVersion));
     }
 
     public abstract record Result

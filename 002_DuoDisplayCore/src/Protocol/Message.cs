@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using DuoDisplay.Core.Frames;
 
 namespace DuoDisplay.Core.Protocol;
 
