@@ -8,6 +8,8 @@ using Vortice.Direct3D11;
 using Vortice.DXGI;
 using static Vortice.Direct3D11.D3D11;
 using static Vortice.DXGI.DXGI;
+using PointerShapeType = DuoDisplay.Core.Cursor.PointerShapeType;
+using ResultCode = Vortice.DXGI.ResultCode;
 
 namespace DuoDisplay.Windows.Video;
 
@@ -57,7 +59,7 @@ internal sealed partial class DesktopCapture : IDisposable {
                 var output1 = output.QueryInterface<IDXGIOutput1>(); output.Dispose();
                 // Duplication needs a device on the adapter that owns the output.
                 var result = D3D11CreateDevice(adapter, DriverType.Unknown, DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
-                    [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0], out var device, out var context);
+                    [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0], out ID3D11Device? device, out ID3D11DeviceContext? context);
                 if (result.Failure || device is null || context is null) {
                     output1.Dispose(); adapter.Dispose();
                     throw new InvalidOperationException($"그래픽 장치를 만들지 못했어요 ({result.Code:X8})");

@@ -2,7 +2,7 @@ using System.Threading.Channels;
 using System.Runtime.InteropServices;
 using DuoDisplay.Core.Cursor;
 using DuoDisplay.Core.Protocol;
-using DuoDisplay.Core.Protocol.Message;
+using static DuoDisplay.Core.Protocol.Message;
 using DuoDisplay.Core.Session;
 using DuoDisplay.Core.Video;
 using SharpGen.Runtime;
@@ -109,7 +109,7 @@ public sealed class VideoPipeline : IDisposable {
                 Fail($"화면 캡처가 멈췄어요 ({ex.HResult:X8})");
                 break;
             }
-            if (result == DesktopCapture.FrameResult.NoNewFrame) continue;
+            if (result == DesktopCapture.FrameResult.Timeout) continue;
             if (result == DesktopCapture.FrameResult.Lost) {
                 if (++attempts > MaxRecreateAttempts) { Fail("화면 캡처가 끊겼어요"); break; }
                 // the secure (credential) desktop pops up constantly — keep waiting for the session desktop to return
