@@ -4,6 +4,7 @@ using DuoDisplay.Core.Session;
 using DuoDisplay.Core.Video;
 using DuoDisplay.Windows.Display;
 using DuoDisplay.Windows.Video;
+using Message = DuoDisplay.Core.Protocol.Message;
 
 namespace DuoDisplay.Windows.App;
 
@@ -59,9 +60,9 @@ internal sealed class StreamSession
         pipeline = new VideoPipeline(
             pacer,
             send: (packet, onSent) => Enqueue(packet, onSent),
-            sendCursorImage: image => Enqueue(MessageFramer.Encode(image)),
-            onFault: reason => End(reason));
-        PeerDescription = transport == Transport.Cable
+            cursorImage: image => Enqueue(MessageFramer.Encode(image)),
+            stopped: reason => End(reason));
+        PeerDescription = transport == Transport.Usb
             ? "케이블로 연결된 아이폰"
             : socket.RemoteEndPoint?.ToString() ?? "아이폰";
     }
