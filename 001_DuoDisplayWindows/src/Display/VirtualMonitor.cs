@@ -59,7 +59,7 @@ internal static class VirtualMonitor
             }
             Reload();
 
-            var name = WaitForMonitor() ?? throw new VirtualMonitorException("가상 모니터가 나타나지 않았어요. 드라이버를 확인해 주세요");
+            var name = WaitForMonitor(size) ?? throw new VirtualMonitorException("가상 모니터가 나타나지 않았어요. 드라이버를 확인해 주세요");
             SetMode(name, size);
             SetScale(name, DisplayGeometry.BackingScale * 100);
             return name;
@@ -138,8 +138,8 @@ internal static class VirtualMonitor
         }
     }
 
-    // The driver's monitor, once it is part of the desktop.
-    private static string? WaitForMonitor()
+    // The driver's monitor, once it is part of the desktop and offers the new size.
+    private static string? WaitForMonitor(PixelSize size)
     {
         var deadline = DateTime.UtcNow + AppearTimeout;
         do
@@ -149,11 +149,22 @@ internal static class VirtualMonitor
             for (uint i = 0; DisplayApi.EnumDisplayDevices(null, i, ref device, 0); i++, device = DisplayApi.DisplayDevice.Create())
             {
                 if ((device.StateFlags & DisplayApi.AttachedToDesktop) != 0
-                    && device.DeviceString.Contains(AdapterName, StringComparison.OrdinalIgnoreCase))
+                    && device.DeviceString.Contains(AdapterName, StringComparison.OrdinalIgnoreCase)
+                    && Offers(device.DeviceName, size))
                     return device.DeviceName;
             }
         } while (DateTime.UtcNow < deadline);
         return null;
+    }
+
+    private static bool Offers(string name, PixelSize size)
+    {
+        var mode = DisplayApi.DevMode.Create();
+        for (var i = 0; DisplayApi.EnumDisplaySettings(name, i, ref mode); i++)
+        {
+            if (mode.PelsWidth == size.Width && mode.PelsHeight == size.Height) return true;
+        }
+        return false;
     }
 
     private static void SetMode(string name, PixelSize size)

@@ -63,8 +63,9 @@ internal sealed class BonjourAdvertiser : IDisposable
 
     private static void OnCompleted(uint status, nint context, nint registered)
     {
-        if (registered != 0) DnsServiceFreeInstance(registered);
-        if (!Live.TryGetValue(context, out var advertiser)) return;
+        Live.TryGetValue(context, out var advertiser);
+        if (registered != 0 && registered != advertiser?.instance) DnsServiceFreeInstance(registered);
+        if (advertiser is null) return;
         if (advertiser.disposed)
             advertiser.Release();
         else if (status != 0)
