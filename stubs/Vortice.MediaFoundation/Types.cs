@@ -12,21 +12,18 @@ public struct OutputStreamInfo
 {
     public MftOutputStreamFlags Flags;
     public int Size;
-    public int Alignment;
 }
 
 public struct OutputDataBuffer
 {
     public int StreamID;
     public IMFSample? Sample;
-    public int Status;
     public IMFCollection? Events;
 }
 
 [Flags]
 public enum MftOutputStreamFlags
 {
-    None = 0,
     ProvidesSamples = 0x100,
     CanProvideSamples = 0x200,
 }

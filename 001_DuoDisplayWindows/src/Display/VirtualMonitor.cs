@@ -57,6 +57,10 @@ internal static class VirtualMonitor
             {
                 throw new VirtualMonitorException("드라이버 설정 폴더에 쓰지 못했어요. 메뉴에서 '드라이버 설정 권한 열기'를 눌러 주세요");
             }
+            catch (System.Xml.XmlException)
+            {
+                throw new VirtualMonitorException($"드라이버 설정 파일({SettingsFile})을 읽지 못했어요");
+            }
             Reload();
 
             var name = WaitForMonitor(size) ?? throw new VirtualMonitorException("가상 모니터가 나타나지 않았어요. 드라이버를 확인해 주세요");

@@ -23,7 +23,7 @@ public sealed class VideoPipeline : IDisposable {
     /// </summary>
     private const uint AcquireTimeoutMs = 50;
     /// <summary>
-    /// Counts consecutive Lost results. Only a delivered frame resets it; NoNewFrame does not.
+    /// Counts consecutive Lost results. Only a delivered frame resets it; Timeout does not.
     /// </summary>
     private const int MaxRecreateAttempts = 50;
 
