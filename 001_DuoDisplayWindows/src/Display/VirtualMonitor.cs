@@ -95,7 +95,8 @@ internal static class VirtualMonitor
     private static bool WriteSettings(int count, PixelSize? size)
     {
         var path = Path.Combine(SettingsDirectory, SettingsFile);
-        var document = File.Exists(path) ? XDocument.Load(path) : new XDocument(new XElement("vdd_settings"));
+        var existed = File.Exists(path);
+        var document = existed ? XDocument.Load(path) : new XDocument(new XElement("vdd_settings"));
         var root = document.Root!;
         var before = document.ToString();
 
@@ -109,7 +110,7 @@ internal static class VirtualMonitor
                 new XElement("height", pixels.Height),
                 new XElement("refresh_rate", DisplayGeometry.RefreshRate)));
         }
-        if (File.Exists(path) && document.ToString() == before) return false;
+        if (existed && document.ToString() == before) return false;
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         document.Save(path);
         return true;
