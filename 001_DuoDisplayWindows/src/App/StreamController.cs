@@ -148,6 +148,7 @@ internal sealed class StreamController : IDisposable
             }
 
             session.Close(); // 케이블 승격: Wi-Fi 세션은 끊고 케이블을 받는다.
+            lastCleanup = session.Cleanup; // its late Ended is ignored, so the new session waits on this cleanup here
         }
 
         LastMessage = null;

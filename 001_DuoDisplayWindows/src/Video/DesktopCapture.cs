@@ -44,7 +44,7 @@ internal sealed partial class DesktopCapture : IDisposable {
         videoDevice = device.QueryInterface<ID3D11VideoDevice>();
         videoContext = context.QueryInterface<ID3D11VideoContext>();
         for (var i = 0; i < RingSize; i++) nv12[i] = device.CreateTexture2D(new Texture2DDescription(Format.NV12, (uint)size.Width, (uint)size.Height, 1, 1, BindFlags.RenderTarget | BindFlags.VideoEncoder, ResourceUsage.Default));
-        Duplicate();
+        try { Duplicate(); } catch { Dispose(); throw; }
     }
 
     public ID3D11Device Device { get; }

@@ -85,7 +85,7 @@ sealed class HevcEncoder : IDisposable {
         manager.ResetDevice(device).CheckError();
 
         var candidates = Candidates(adapterLuid);
-        (activate, transform) = Activate(candidates, size);
+        try { (activate, transform) = Activate(candidates, size); } catch { manager.Dispose(); throw; }
         events = transform.QueryInterface<IMFMediaEventGenerator>();
         codecApi = CodecApi.From(transform);
 
@@ -257,7 +257,8 @@ sealed class HevcEncoder : IDisposable {
             try {
                 transform.ProcessInput(0, sample, 0);
                 return true;
-            } catch (SharpGenException) { // rejected — frame skipped
+            } catch (SharpGenException) { // rejected — frame skipped; the encoder asks for no new input in its place
+                Interlocked.Increment(ref inputCredit);
                 return false;
             }
         } finally {
