@@ -2,7 +2,7 @@ namespace DuoDisplay.Core.Protocol;
 
 public static class Handshake
 {
-    public static Result Evaluate(Message.Hello hello, int serverVersion = 3)
+    public static Result Evaluate(Message.Hello hello, int serverVersion = DuoProtocol.Version)
     {
         // Only an exact version match passes; the rejection reports the server's version.
         if (hello.Version != serverVersion) return new Result.Rejected(new(RejectionReason.VersionMismatch, serverVersion));

@@ -17,7 +17,7 @@ public sealed class SessionCore
     private bool ended;
     private double phoneScale;
 
-    public SessionCore(Func<ulong> hostMicros, int serverVersion = 3)
+    public SessionCore(Func<ulong> hostMicros, int serverVersion = DuoProtocol.Version)
     {
         this.hostMicros = hostMicros;
         this.serverVersion = serverVersion;

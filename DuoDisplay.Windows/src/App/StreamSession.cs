@@ -36,7 +36,7 @@ internal sealed class StreamSession
             new System.Threading.Channels.UnboundedChannelOptions { SingleReader = true });
     private readonly Action<Event> onEvent;
 
-    private readonly SessionCore core = new(HostClock.NowMicros, 3);
+    private readonly SessionCore core = new(HostClock.NowMicros, DuoProtocol.Version);
     private readonly Lock gate = new();
     /// <summary>
     /// 세션 정리(캡처 멈춤·가상 모니터 떼기)가 끝나면 완료되는 task다 — 다음 세션이 이것을
@@ -83,7 +83,7 @@ internal sealed class StreamSession
 
     private async Task ReceiveLoop()
     {
-        MessageDecoder decoder = new(16 * 1024 * 1024);
+        MessageDecoder decoder = new(MessageFramer.DefaultMaxFrameLength);
         byte[] buffer = new byte[64 * 1024];
         try
         {

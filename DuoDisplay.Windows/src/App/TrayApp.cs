@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Drawing;
 using System.Reflection;
+using DuoDisplay.Core.Protocol;
 using DuoDisplay.Windows.Display;
 
 namespace DuoDisplay.Windows.App;
@@ -68,7 +69,7 @@ internal sealed class TrayApp : ApplicationContext
 
         if (!VirtualMonitor.DriverInstalled)
         {
-            icon.ShowBalloonTip(5000, "Double Display",
+            icon.ShowBalloonTip(5000, DuoProtocol.DisplayName,
                 $"가상 모니터 드라이버가 없어요. 메뉴에서 Virtual Display Driver를 받아 설치해 주세요",
                 ToolTipIcon.Warning);
         }
@@ -95,7 +96,7 @@ internal sealed class TrayApp : ApplicationContext
                            : "케이블 연결은 Apple Devices 앱이 있어야 돼요");
         hintItem.Text = hint ?? "";
         hintItem.Visible = hint is not null;
-        string tooltip = "Double Display · " + summary;
+        string tooltip = DuoProtocol.DisplayName + " · " + summary;
         // 알림 영역 아이콘의 설명은 127자로 자른다(그 이상은 예외).
         icon.Text = tooltip.Length <= 127 ? tooltip : tooltip[..127];
     }

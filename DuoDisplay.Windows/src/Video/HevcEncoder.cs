@@ -208,8 +208,8 @@ sealed class HevcEncoder : IDisposable {
 
     private static void SetVideoFormat(IMFMediaType type, PixelSize size) {
         MediaFactory.MFSetAttributeSize(type, MediaTypeAttributeKeys.FrameSize, (uint)size.Width, (uint)size.Height).CheckError();
-        // 120/1 must agree with FrameDuration.
-        MediaFactory.MFSetAttributeRatio(type, MediaTypeAttributeKeys.FrameRate, 120, 1).CheckError();
+        // RefreshRate/1 must agree with FrameDuration.
+        MediaFactory.MFSetAttributeRatio(type, MediaTypeAttributeKeys.FrameRate, DisplayGeometry.RefreshRate, 1).CheckError();
         type.Set(MediaTypeAttributeKeys.InterlaceMode, InterlaceProgressive).CheckError();
         type.Set(MediaTypeAttributeKeys.VideoPrimaries, PrimariesBt709).CheckError();
         type.Set(MediaTypeAttributeKeys.TransferFunction, TransferBt709).CheckError();
