@@ -22,7 +22,7 @@ public static class DpiScale
             return null;
 
         // With minRelative -2, relative 0 is 150%, and a target of 200% (index 4) gives +2.
-        var relative = index - -minRelative;
+        var relative = index + minRelative;
         return relative < minRelative || relative > maxRelative ? null : relative;
     }
 

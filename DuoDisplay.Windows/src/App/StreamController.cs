@@ -119,8 +119,7 @@ internal sealed class StreamController : IDisposable
             }
 
             // 받아들인 소켓으로는 연결 전에 데이터가 먼저 도는 일 없이 바로 UI에서 붙인다.
-            var transport = Transport.Wifi;
-            ui.Post(_ => Accept(socket, transport, null), null);
+            ui.Post(_ => Accept(socket, Transport.Wifi, null), null);
         }
     }
 

@@ -139,7 +139,7 @@ sealed class HevcEncoder : IDisposable {
         var list = new List<IMFActivate>((int)count);
         // Each entry is a COM pointer whose reference passes to its wrapper. Only the array itself
         // is freed afterwards.
-        for (var i = 0; i < (long)count; i++) list.Add(new IMFActivate(Marshal.ReadIntPtr(array, i * nint.Size)));
+        for (var i = 0; i < count; i++) list.Add(new IMFActivate(Marshal.ReadIntPtr(array, i * nint.Size)));
         Marshal.FreeCoTaskMem(array);
         return list;
     }

@@ -28,7 +28,7 @@ public sealed class VideoPipeline : IDisposable {
     private const int MaxRecreateAttempts = 50;
 
     private readonly FramePacer pacer;
-    private readonly Action<byte[], Action> send;          // datagram + send-complete hook (single sender thread)
+    private readonly Action<byte[], Action> send;          // packet + send-complete hook (single sender thread)
     private readonly Action<CursorImage> cursorImage;
     private readonly Action<string> stopped;               // why
     private readonly EncoderTickets tickets;
@@ -153,8 +153,7 @@ public sealed class VideoPipeline : IDisposable {
     private void OnEncoded(EncodedAccessUnit unit, ulong ptsMicros) {
         lock (gate) tickets.OutputArrived();
         if (stopRequested) return; // encoder Dispose path drains stragglers
-        var datagram = pacer.Package(unit, ptsMicros);
-        send(datagram, pacer.SendCompleted);
+        send(pacer.Package(unit, ptsMicros), pacer.SendCompleted);
     }
 
     private void Fail(string reason) {
