@@ -6,7 +6,7 @@ namespace DuoDisplay.Core.Cursor;
 
 /// <summary>
 /// Turns any Windows pointer shape into straight RGBA with its hotspot, then into a PNG for the
-/// wire. RGBA + hotspot + a size relative to the screen is all the iPad needs to draw the
+/// wire. RGBA + hotspot + a size relative to the screen is all the phone needs to draw the
 /// pointer precisely.
 /// </summary>
 public static class CursorShape

@@ -14,7 +14,7 @@ public static class DuoProtocol
     /// </summary>
     public const string ServiceType = "_duodisplay._tcp";
 
-    /// <summary>Fixed rather than OS-assigned, so the iPad can hard-code one address per transport.</summary>
+    /// <summary>Fixed rather than OS-assigned, so the phone can hard-code one address per transport.</summary>
     public const ushort UsbPort = 47810;
 }
 

@@ -9,7 +9,7 @@ using DuoDisplay.Windows.Net;
 namespace DuoDisplay.Windows.App;
 
 /// <summary>
-/// UI가 LAN 대기와 USB 터널을 조립해 한 세션으로 넘기는 창 안의 조정자.
+/// UI가 LAN 대기와 USB 터널을 조립해 한 세션으로 넘기는 조정자.
 /// 승격은 돌고 있는 세션을 끊을 뿐, 연결 절차와 재시도는 클라이언트가 책임진다.
 /// </summary>
 internal sealed class StreamController : IDisposable
@@ -92,7 +92,7 @@ internal sealed class StreamController : IDisposable
     public void Disconnect() => session?.Close();
 
     /// <summary>
-    /// 창이 닫힐 때 클리너까지 끝낸다. 클리너가 가상 모니터를 치우지 않으면
+    /// 프로그램이 끝날 때 클리너까지 끝낸다. 클리너가 가상 모니터를 치우지 않으면
     /// 프로세스가 죽어도 만든 모니터가 살아남는다.
     /// </summary>
     public void Dispose()

@@ -40,7 +40,7 @@ sealed class HevcEncoder : IDisposable {
     /// </summary>
     private const long FrameDuration = 83_333; // 100 ns: 1/120 s
 
-    // MF_VIDEO_INTERLACE_MODE / primaries / transfer / matrix / range (the headset renders a plain sRGB desktop)
+    // MF_VIDEO_INTERLACE_MODE / primaries / transfer / matrix / range (the phone shows a plain sRGB desktop)
     private const uint InterlaceProgressive = 2;
     private const uint PrimariesBt709 = 2, TransferBt709 = 5, MatrixBt709 = 1, NominalRange16To235 = 2;
     private const uint HevcMain = 1; // eAVEncH265VProfile_Main
