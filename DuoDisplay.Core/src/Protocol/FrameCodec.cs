@@ -3,7 +3,7 @@ using System.Buffers.Binary;
 namespace DuoDisplay.Core.Protocol;
 
 /// <summary>
-/// 읽고 쓰기는 전부 빅엔디언이다. 네트워크 바이트 순서라서 보이기도 하고, 맥의 리틀엔디언과
+/// 읽고 쓰기는 전부 빅엔디언이다. 네트워크 바이트 순서라서 보이기도 하고, PC의 리틀엔디언과
 /// 아이폰의 기본 표현을 섞어 생기는 사고를 막으려는 의도이기도 하다.
 /// </summary>
 internal sealed class ByteWriter
