@@ -1,5 +1,3 @@
-using System.Buffers.Binary;
-using System.IO.Compression;
 using DuoDisplay.Core.Protocol;
 
 namespace DuoDisplay.Core.Cursor;

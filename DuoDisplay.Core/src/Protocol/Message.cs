@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-
 namespace DuoDisplay.Core.Protocol;
 
 /// <summary>

@@ -1,6 +1,3 @@
-using System.Buffers.Binary;
-using System.Linq;
-
 namespace DuoDisplay.Core.Protocol;
 
 /// <summary>Whole-message reader/writer for the control and video channels.</summary>

@@ -1,4 +1,5 @@
 using System.Net.Sockets;
+using System.Threading.Channels;
 using DuoDisplay.Core.Protocol;
 using DuoDisplay.Core.Session;
 using DuoDisplay.Core.Video;
@@ -31,9 +32,9 @@ internal sealed class StreamSession
     /// SingleReader holds because SendLoop is the only reader. The channel is unbounded, so
     /// TryWrite fails only after End has completed the writer.
     /// </summary>
-    private readonly System.Threading.Channels.Channel<(byte[] Data, Action? OnSent)> outbox =
-        System.Threading.Channels.Channel.CreateUnbounded<(byte[], Action?)>(
-            new System.Threading.Channels.UnboundedChannelOptions { SingleReader = true });
+    private readonly Channel<(byte[] Data, Action? OnSent)> outbox =
+        Channel.CreateUnbounded<(byte[], Action?)>(
+            new UnboundedChannelOptions { SingleReader = true });
     private readonly Action<Event> onEvent;
 
     private readonly SessionCore core = new(HostClock.NowMicros, DuoProtocol.Version);

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Drawing;
-using System.Reflection;
 using DuoDisplay.Core.Protocol;
 using DuoDisplay.Windows.Display;
 

@@ -1,13 +1,9 @@
-using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
-using System.Text;
 using DuoDisplay.Core.Protocol;
 using DuoDisplay.Core.Video;
 using SharpGen.Runtime;
 using Vortice.Direct3D11;
-using Vortice.DXGI;
 using Vortice.MediaFoundation;
-using Debug = System.Diagnostics.Debug;
 using LuidStruct = Vortice.Luid;
 
 namespace DuoDisplay.Windows.Video;

@@ -1,12 +1,8 @@
-using System.Threading.Channels;
-using System.Runtime.InteropServices;
 using DuoDisplay.Core.Cursor;
 using DuoDisplay.Core.Protocol;
 using static DuoDisplay.Core.Protocol.Message;
-using DuoDisplay.Core.Session;
 using DuoDisplay.Core.Video;
 using SharpGen.Runtime;
-using Vortice.Direct3D11;
 using Vortice.DXGI;
 
 namespace DuoDisplay.Windows.Video;
@@ -105,7 +101,7 @@ public sealed class VideoPipeline : IDisposable {
             OutduplFrameInfo info;
             try {
                 result = cap.Acquire(AcquireTimeoutMs, out info);
-            } catch (SharpGen.Runtime.SharpGenException ex) {
+            } catch (SharpGenException ex) {
                 Fail($"화면 캡처가 멈췄어요 ({ex.HResult:X8})");
                 break;
             }
@@ -128,7 +124,7 @@ public sealed class VideoPipeline : IDisposable {
                 }
                 // A zero present time means no new desktop image, only pointer changes.
                 if (info.LastPresentTime != 0) Encode(cap, info.LastPresentTime);
-            } catch (SharpGen.Runtime.SharpGenException ex) {
+            } catch (SharpGenException ex) {
                 Fail($"화면을 변환하지 못했어요 ({ex.HResult:X8})");
                 break;
             } finally {
