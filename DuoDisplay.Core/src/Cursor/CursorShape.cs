@@ -75,10 +75,10 @@ public static class CursorShape
         // black.
         return (andBit, xorBit) switch
         {
-            (false, false) => ((byte)0, (byte)0, (byte)0, (byte)255),   // black
-            (false, true)  => ((byte)255, (byte)255, (byte)255, (byte)255), // white
-            (true, false)  => ((byte)0, (byte)0, (byte)0, (byte)0),     // transparent
-            (true, true)   => ((byte)0, (byte)0, (byte)0, (byte)255),   // inverted - approximated
+            (false, false) => (0, 0, 0, 255),       // black
+            (false, true)  => (255, 255, 255, 255), // white
+            (true, false)  => (0, 0, 0, 0),         // transparent
+            (true, true)   => (0, 0, 0, 255),       // inverted - approximated
         };
     }
 

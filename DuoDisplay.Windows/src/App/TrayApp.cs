@@ -68,7 +68,7 @@ internal sealed class TrayApp : ApplicationContext
         if (!VirtualMonitor.DriverInstalled)
         {
             icon.ShowBalloonTip(5000, DuoProtocol.DisplayName,
-                $"가상 모니터 드라이버가 없어요. 메뉴에서 Virtual Display Driver를 받아 설치해 주세요",
+                "가상 모니터 드라이버가 없어요. 메뉴에서 Virtual Display Driver를 받아 설치해 주세요",
                 ToolTipIcon.Warning);
         }
     }

@@ -41,7 +41,6 @@ sealed class HevcEncoder : IDisposable {
     private const uint PrimariesBt709 = 2, TransferBt709 = 5, MatrixBt709 = 1, NominalRange16To235 = 2;
     private const uint HevcMain = 1; // eAVEncH265VProfile_Main
 
-    private readonly PixelSize size;
     private readonly Action<EncodedAccessUnit, ulong> onOutput;
     private readonly Action<string> onFailure;
     private readonly IMFDXGIDeviceManager manager;
@@ -72,7 +71,6 @@ sealed class HevcEncoder : IDisposable {
                        Action<EncodedAccessUnit, ulong> onOutput, Action<string> onFailure) {
         // Forces startup before the first Media Foundation call below.
         _ = Started.Value;
-        this.size = size;
         this.onOutput = onOutput;
         this.onFailure = onFailure;
 
