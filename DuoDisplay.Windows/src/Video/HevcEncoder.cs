@@ -240,8 +240,8 @@ sealed class HevcEncoder : IDisposable {
         using var buffer = MediaFactory.MFCreateDXGISurfaceBuffer(typeof(ID3D11Texture2D).GUID, texture, 0, false);
         // Current length comes from the 2D buffer's contiguous length. Without IMF2DBuffer it
         // stays as created.
-        using (var byLength = buffer.QueryInterfaceOrNull<IMF2DBuffer>())
-            if (byLength is not null) buffer.CurrentLength = byLength.ContiguousLength;
+        using (var buffer2D = buffer.QueryInterfaceOrNull<IMF2DBuffer>())
+            if (buffer2D is not null) buffer.CurrentLength = buffer2D.ContiguousLength;
         var sample = MediaFactory.MFCreateSample();
         try {
             sample.AddBuffer(buffer);
